@@ -42,10 +42,6 @@ class Handler(BaseHTTPRequestHandler):
     def log_message(self, *args):
         pass
 
-
-class Site(Handler):
-    """Answers the requests inside a tunnel, by the Host header."""
-
     def send(self, status, body, content_type="application/json"):
         data = body.encode("utf-8") if isinstance(body, str) else json.dumps(body).encode("utf-8")
         self.send_response(status)
@@ -53,6 +49,10 @@ class Site(Handler):
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
         self.wfile.write(data)
+
+
+class Site(Handler):
+    """Answers the requests inside a tunnel, by the Host header."""
 
     def do_GET(self):
         host = (self.headers.get("Host") or "").split(":")[0]
@@ -81,19 +81,16 @@ class Site(Handler):
 
 class Proxy(Handler):
     def do_CONNECT(self):
+        self.close_connection = True
         host, _, port = self.path.rpartition(":")
         if host not in HOSTS or port != "443":
-            self.send_response(502)
-            self.send_header("Content-Length", "0")
-            self.end_headers()
-            return
+            return self.send(502, {"error": "unknown_host"})
         self.send_response(200, "Connection Established")
         self.end_headers()
         self.wfile.flush()
         tunnel = self.server.tls.wrap_socket(self.connection, server_side=True)
         Site(tunnel, self.client_address, self.server)
         tunnel.close()
-        self.close_connection = True
 
 
 if __name__ == "__main__":
