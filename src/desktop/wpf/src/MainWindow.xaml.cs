@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             SetStatus(_texts.StatusInit);
             await WebAppHost.InitializeAsync(
                 AppWebView,
-                status => SetStatus(status)
+                SetStatus
             );
         }
         catch (Exception ex)
