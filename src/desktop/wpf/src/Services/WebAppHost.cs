@@ -129,8 +129,7 @@ public static class WebAppHost
             return null;
         }
 
-        var uri = new Uri(request.Uri);
-        var path = uri.AbsolutePath;
+        var path = new Uri(request.Uri).AbsolutePath;
 
         if (!path.StartsWith("/app/", StringComparison.OrdinalIgnoreCase)
             && !path.Equals("/app", StringComparison.OrdinalIgnoreCase)
@@ -164,8 +163,7 @@ public static class WebAppHost
             return null;
         }
 
-        var contentType = GuessContentType(filePath);
-        return ServeFile(environment, filePath, contentType);
+        return ServeFile(environment, filePath, GuessContentType(filePath));
     }
 
     private static CoreWebView2WebResourceResponse? TryCreateSpaFallback(
@@ -178,8 +176,7 @@ public static class WebAppHost
             return null;
         }
 
-        var uri = new Uri(request.Uri);
-        var path = uri.AbsolutePath;
+        var path = new Uri(request.Uri).AbsolutePath;
         if (!path.StartsWith("/app/", StringComparison.OrdinalIgnoreCase)
             && !path.Equals("/app", StringComparison.OrdinalIgnoreCase))
         {
@@ -228,19 +225,16 @@ public static class WebAppHost
     {
         if (!File.Exists(filePath))
         {
-            var missing = new MemoryStream(Array.Empty<byte>());
             return environment.CreateWebResourceResponse(
-                missing,
+                new MemoryStream(Array.Empty<byte>()),
                 404,
                 "Not Found",
                 string.Empty
             );
         }
 
-        var bytes = File.ReadAllBytes(filePath);
-        var stream = new MemoryStream(bytes);
         return environment.CreateWebResourceResponse(
-            stream,
+            new MemoryStream(File.ReadAllBytes(filePath)),
             200,
             "OK",
             $"Content-Type: {contentType}\r\nCache-Control: no-cache\r\n"
