@@ -64,18 +64,16 @@ public static class DesktopApiProxy
             var contentType =
                 upstreamResponse.Content.Headers.ContentType?.ToString() ?? "application/json";
 
-            var headers = $"Content-Type: {contentType}\r\nCache-Control: no-store\r\n";
             return environment.CreateWebResourceResponse(
                 new MemoryStream(body),
                 (int)upstreamResponse.StatusCode,
                 upstreamResponse.ReasonPhrase ?? "OK",
-                headers
+                $"Content-Type: {contentType}\r\nCache-Control: no-store\r\n"
             );
         }
         catch (Exception ex)
         {
-            var errorJson = $"{{\"error\":\"Proxy-Fehler: {EscapeJson(ex.Message)}\"}}";
-            return CreateJsonResponse(environment, 502, errorJson);
+            return CreateJsonResponse(environment, 502, $"{{\"error\":\"Proxy-Fehler: {EscapeJson(ex.Message)}\"}}");
         }
     }
 
@@ -138,10 +136,8 @@ public static class DesktopApiProxy
         string json
     )
     {
-        var bytes = Encoding.UTF8.GetBytes(json);
-        var stream = new MemoryStream(bytes);
         return environment.CreateWebResourceResponse(
-            stream,
+            new MemoryStream(Encoding.UTF8.GetBytes(json)),
             statusCode,
             statusCode >= 500 ? "Bad Gateway" : "OK",
             "Content-Type: application/json; charset=utf-8\r\n"
@@ -153,9 +149,8 @@ public static class DesktopApiProxy
         int statusCode
     )
     {
-        var stream = new MemoryStream(Array.Empty<byte>());
         return environment.CreateWebResourceResponse(
-            stream,
+            new MemoryStream(Array.Empty<byte>()),
             statusCode,
             "No Content",
             string.Empty
